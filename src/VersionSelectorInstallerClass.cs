@@ -224,8 +224,6 @@ namespace VersionSelectorClass
                 // Iterating over different AutoCAD product versions
                 for (int iProductId = 0; iProductId < ProductIdsArray.GetLength(0); iProductId++)
                 {
-                    // SubKeyExists compares names case-sensitively, while registry names are not,
-                    // so a version key stored with different casing is skipped.
                     if (SubKeyExists(AutoCADKey, ProductIdsArray[iProductId, 0]))
                     {
                         using (RegistryKey ProductKey = AutoCADKey.OpenSubKey(ProductIdsArray[iProductId, 0]))
@@ -265,7 +263,6 @@ namespace VersionSelectorClass
 
             }
 
-            // The message text is built but never shown; only the empty case has an effect.
             if (FoundSoftwareList.Count > 0)
             {
                 string sInfoMessage = "You can now run " + PRODUCTNAME + " from any of the following products found in your system:" + Environment.NewLine + Environment.NewLine;
@@ -274,6 +271,8 @@ namespace VersionSelectorClass
                 {
                     sInfoMessage = sInfoMessage + "  - " + FoundSoftware + Environment.NewLine;
                 }
+
+                MessageBox.Show(sInfoMessage, PRODUCTNAME, MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
             else
             {
@@ -391,7 +390,7 @@ namespace VersionSelectorClass
         }
 
         /// <summary>
-        /// Linear, case-sensitive, ordinal-culture comparison against every child name; a null
+        /// Linear, case-insensitive comparison against every child name; a null
         /// ParentKey throws.
         /// </summary>
         private bool SubKeyExists(RegistryKey ParentKey, string SubKeyName)
@@ -400,7 +399,7 @@ namespace VersionSelectorClass
             string[] RegistrySubKeys = ParentKey.GetSubKeyNames();
             foreach (string SubKey in RegistrySubKeys)
             {
-                if (String.Compare(SubKey, SubKeyName) == 0)
+                if (String.Compare(SubKey, SubKeyName, true) == 0)
                 {
                     bResult = true;
                     break;
