@@ -7,7 +7,6 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using Microsoft.Win32;
-using VersionSelectorClass;
 using Xunit;
 
 namespace VersionSelectorClass.Tests
@@ -39,7 +38,7 @@ namespace VersionSelectorClass.Tests
             return installer;
         }
 
-        // Makes an AutoCAD product key as AutoCAD's setup leaves it; null leaves a part out.
+        // Makes an AutoCAD product key as AutoCAD's setup leaves it, without ProductName when it is null.
         static string AddProduct(string release, string productKey, string productName, bool applications)
         {
             string path = @"Software\Autodesk\AutoCAD\" + release + @"\" + productKey;
