@@ -181,6 +181,7 @@ namespace VersionSelectorClass
                 // The .reg file is started through its shell association and not awaited, so
                 // Commit returns before the patch is applied and its outcome is not checked.
                 p.Start();
+                p.Close();
             }
             else
             {
@@ -255,12 +256,14 @@ namespace VersionSelectorClass
                                             FoundSoftwareList.Add(AutoCADProduct);
                                         }
                                     }
+                                    ProductLocaleKey.Close();
                                 }
                             }
                         }
                     }
                 }
 
+                AutoCADKey.Close();
             }
 
             if (FoundSoftwareList.Count > 0)
@@ -316,11 +319,13 @@ namespace VersionSelectorClass
                                     {
                                         RemoveApplicationCommandFromAutoCADRegistry(ProductLocaleKey);
                                     }
+                                    ProductLocaleKey.Close();
                                 }
                             }
                         }
                     }
                 }
+                AutoCADKey.Close();
             }
         }
 
@@ -359,12 +364,13 @@ namespace VersionSelectorClass
                         PlexEarthKey.SetValue("MANAGED", 1, RegistryValueKind.DWord);
                     }
 
-                    RegistryKey CommandsKey = PlexEarthKey.CreateSubKey("Commands");
+                    using (RegistryKey CommandsKey = PlexEarthKey.CreateSubKey("Commands"))
                     {
                         // Registers the command name under Commands, using the same string as its
                         // value.
                         CommandsKey.SetValue("PlexEarth", "PlexEarth", RegistryValueKind.String);
                     }
+                    PlexEarthKey.Close();
 
                     bResult = true;
                 }
