@@ -356,11 +356,8 @@ namespace VersionSelectorClass
                         // and when to load the managed assembly named in LOADER.
                         PlexEarthKey.SetValue("LOADCTRLS", 2, RegistryValueKind.DWord);
 
-                        string appToLoad;
                         // Relies on TARGETDIR ending in a separator, which Install guarantees.
-                        appToLoad = TARGETDIR + ACADAppDll;
-
-                        PlexEarthKey.SetValue("LOADER", appToLoad, RegistryValueKind.String);
+                        PlexEarthKey.SetValue("LOADER", TARGETDIR + ACADAppDll, RegistryValueKind.String);
                         PlexEarthKey.SetValue("MANAGED", 1, RegistryValueKind.DWord);
                     }
 
